@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+
+namespace MoodOn.Core
+{
+    /// <summary>Diagnostic log: one timestamped line per call in diag.log; write failures are swallowed.</summary>
+    public static class Diag
+    {
+        /// <summary>The MoodOn folder under the user's local application data, shared with Stats.</summary>
+        internal static string Folder()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MoodOn");
+        }
+
+        public static void Log(string text)
+        {
+            try
+            {
+                Directory.CreateDirectory(Folder());
+                File.AppendAllText(Path.Combine(Folder(), "diag.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text + Environment.NewLine);
+            }
+            catch { /* silent: diagnostics are auxiliary */ }
+        }
+    }
+}
