@@ -271,8 +271,8 @@ namespace MoodOn.Core
         }
 
         /// <summary>
-        /// The first advance in position is the only place Phase becomes Playing; it also clears
-        /// round and stall state.
+        /// The first advance in position sets Phase to Playing (after a stall reconnect CheckHealth
+        /// does); it also clears round and stall state.
         /// </summary>
         private void OnFirstAudio(Station st)
         {
@@ -436,6 +436,7 @@ namespace MoodOn.Core
                 lastPos = pos;
                 stallDeadline = null;
                 if (!everPlayed) OnFirstAudio(st);
+                else if (CurrentPhase == Phase.Connecting) { CurrentPhase = Phase.Playing; StartFadeIn(); FireChanged(); }
                 return;
             }
 
