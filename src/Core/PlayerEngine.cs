@@ -392,6 +392,7 @@ namespace MoodOn.Core
             CurrentPhase = Phase.Idle;
             CurrentStation = null;
             everPlayed = false;
+            EndListen();
             StatusText = "暂时无法播放，请稍后重试";
             icy.Stop();
             FireChanged();
@@ -601,6 +602,7 @@ namespace MoodOn.Core
             {
                 StopEverything();
                 icy.Stop();
+                CloseSession();
                 CurrentMood = null;
                 CurrentStation = null;
                 CurrentPhase = Phase.Idle;
