@@ -25,7 +25,6 @@ namespace MoodOn.Core
             if (pending.Count == 0) return;
             try
             {
-                Directory.CreateDirectory(Diag.Folder());
                 File.AppendAllLines(Path.Combine(Diag.Folder(), "stats.jsonl"), pending);
                 pending.Clear();
             }
