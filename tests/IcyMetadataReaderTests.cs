@@ -14,16 +14,19 @@ namespace MoodOn.Tests
         private const int MetaInt = 64;
 
         /// <summary>Serves one ICY response on 127.0.0.1: headers, then audio and metadata blocks.</summary>
-        private static string Serve(bool withMetaInt, string[] titles)
+        private static string Serve(bool withMetaInt, string[] titles, ManualResetEventSlim headersGate = null)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var thread = new Thread(() =>
             {
+                try
+                {
                 using (TcpClient client = listener.AcceptTcpClient())
                 using (NetworkStream net = client.GetStream())
                 {
                     net.ReadAtLeast(new byte[4096], 1);
+                    if (headersGate != null) headersGate.Wait();
                     string headers = "HTTP/1.0 200 OK\r\nContent-Type: audio/mpeg\r\n" + (withMetaInt ? "icy-metaint: " + MetaInt + "\r\n" : "") + "\r\n";
                     net.Write(Encoding.ASCII.GetBytes(headers));
                     foreach (string title in titles)
@@ -38,6 +41,8 @@ namespace MoodOn.Tests
                     }
                     net.Write(new byte[MetaInt]);
                 }
+                }
+                catch (System.IO.IOException) { } // the reader hung up
                 listener.Stop();
             });
             thread.IsBackground = true;
@@ -57,6 +62,24 @@ namespace MoodOn.Tests
             Thread.Sleep(200);
             reader.Stop();
             lock (got) Assert.Equal(new[] { "A - Eins", "B - 二" }, got);
+        }
+
+        [Fact]
+        public void Start_Again_StopsTheStreamStillAwaitingHeaders()
+        {
+            var gate = new ManualResetEventSlim();
+            string slow = Serve(true, new[] { "Alt" }, gate);
+            string url = Serve(true, new[] { "Neu" });
+            var got = new List<string>();
+            var done = new ManualResetEventSlim();
+            var reader = new IcyMetadataReader();
+            reader.Start(slow, t => { lock (got) got.Add(t); });
+            reader.Start(url, t => { lock (got) got.Add(t); done.Set(); });
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+            gate.Set();
+            Thread.Sleep(500);
+            reader.Stop();
+            lock (got) Assert.Equal(new[] { "Neu" }, got);
         }
 
         [Fact]

@@ -16,18 +16,22 @@ namespace MoodOn.Core
         private Action<string> onTitle;
         private Thread thread;
         private volatile bool stop;
+        /// <summary>Bumped by every Stop; a thread started under an older value reports nothing and ends.</summary>
+        private volatile int gen;
+        private readonly object gate = new object();
         private Stream responseStream;
         private string lastTitle;
 
         public void Start(string streamUrl, Action<string> onTitle)
         {
-            // Closing any previous stream first ends a Read still blocked on it, so the old thread
-            // exits.
+            // Closing any previous stream first ends a Read still blocked on it; a thread still
+            // connecting sees the bumped gen once its headers arrive, so the old thread exits.
             Stop();
             this.stop = false;
             this.lastTitle = null;
             this.onTitle = onTitle;
-            Thread t = new Thread(delegate() { Run(streamUrl); });
+            int g = this.gen;
+            Thread t = new Thread(delegate() { Run(streamUrl, g); });
             t.IsBackground = true;
             t.Name = "MoodOn.Icy";
             this.thread = t;
@@ -36,18 +40,23 @@ namespace MoodOn.Core
 
         public void Stop()
         {
-            this.stop = true;
-            try { if (this.responseStream != null) this.responseStream.Close(); } catch { }
-            this.responseStream = null;
+            lock (this.gate)
+            {
+                this.stop = true;
+                this.gen++;
+                try { if (this.responseStream != null) this.responseStream.Close(); } catch { }
+                this.responseStream = null;
+            }
         }
 
-        private void Run(string url)
+        private void Run(string url, int g)
         {
+            HttpClient client = null;
             HttpResponseMessage response = null;
             Stream stream = null;
             try
             {
-                HttpClient client = new HttpClient();
+                client = new HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(10);
                 client.DefaultRequestHeaders.ConnectionClose = false;
                 HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -64,9 +73,13 @@ namespace MoodOn.Core
                 // chunk buffer at 64 KiB.
                 if (metaint <= 0 || metaint > 65536) return; // not an ICY stream
                 stream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult();
-                this.responseStream = stream;
+                lock (this.gate)
+                {
+                    if (g != this.gen) return;
+                    this.responseStream = stream;
+                }
                 byte[] chunk = new byte[metaint];
-                while (!this.stop)
+                while (!this.stop && g == this.gen)
                 {
                     // Each cycle skips metaint audio bytes, then reads one length byte in 16-byte
                     // units. Example: 2 gives 32 bytes, 255 gives at most 4080.
@@ -82,7 +95,7 @@ namespace MoodOn.Core
                         string title = ExtractStreamTitle(text);
                         // Servers resend the same title in many blocks; only a change reaches the
                         // callback.
-                        if (!string.IsNullOrEmpty(title) && title != this.lastTitle)
+                        if (!string.IsNullOrEmpty(title) && title != this.lastTitle && g == this.gen)
                         {
                             this.lastTitle = title;
                             Action<string> cb = this.onTitle;
@@ -96,7 +109,8 @@ namespace MoodOn.Core
             {
                 try { if (stream != null) stream.Dispose(); } catch { }
                 try { if (response != null) response.Dispose(); } catch { }
-                this.responseStream = null;
+                try { if (client != null) client.Dispose(); } catch { }
+                lock (this.gate) { if (this.responseStream == stream) this.responseStream = null; }
             }
         }
 
