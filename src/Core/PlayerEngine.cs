@@ -41,8 +41,8 @@ namespace MoodOn.Core
         private WaveOutEvent output;
         private long lastPos;
         /// <summary>
-        /// Bumped by every PlayStation; async results and fades compare a captured copy and drop
-        /// themselves when it has moved on.
+        /// Bumped by every PlayStation, pause and StopEverything; async results and fades compare a
+        /// captured copy and drop themselves when it has moved on.
         /// </summary>
         private int gen;
         private DateTime? requestStart;
@@ -172,7 +172,7 @@ namespace MoodOn.Core
             PlayStation(pick);
         }
 
-        private void PlayStation(Station st, bool isReconnect = false)
+        private void PlayStation(Station st, bool isReconnect = false, bool isReplacement = false)
         {
             // Bumped before anything else so opens still pending from earlier calls are discarded
             // on arrival.
@@ -191,14 +191,15 @@ namespace MoodOn.Core
 
             requestStart = DateTime.Now;
             // A reconnect keeps the current round and everPlayed, so the stall timeline in
-            // CheckHealth continues; a fresh station gets a new 25 s round.
+            // CheckHealth continues; a replacement keeps the round; a fresh station gets a new 25 s
+            // round.
             if (isReconnect)
             {
                 reconnectTried++;
             }
             else
             {
-                StartRound();
+                if (!isReplacement) StartRound();
                 everPlayed = false;
             }
 
@@ -328,6 +329,7 @@ namespace MoodOn.Core
             if (CurrentPhase == Phase.Playing || CurrentPhase == Phase.Connecting)
             {
                 userPaused = true;
+                gen++;
                 StatusText = "";
                 EndListen();
                 CancelFadeIn();
@@ -383,7 +385,7 @@ namespace MoodOn.Core
             Station pick = DrawNext(CurrentMood.Value, null);
             if (pick == null) { GiveUp(); return; }
             roundStations.Add(pick.Id);
-            PlayStation(pick);
+            PlayStation(pick, false, true);
         }
 
         private void GiveUp()
@@ -533,7 +535,8 @@ namespace MoodOn.Core
                 else
                 {
                     try { oldOut.Volume = startVol * (float)(1.0 - frac); }
-                    catch { dt.Stop(); }
+                    // A failing output ends the fade at the next tick, which stops and disposes it.
+                    catch { start = DateTime.MinValue; }
                 }
             };
             lock (fadeOutTimers)
@@ -654,6 +657,7 @@ namespace MoodOn.Core
         /// </summary>
         private void StopEverything()
         {
+            gen++;
             CancelFadeIn();
             WaveOutEvent o = output;
             MediaFoundationReader r = reader;
