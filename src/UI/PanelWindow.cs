@@ -66,6 +66,8 @@ namespace MoodOn.UI
             // mouse-up as handled; otherwise dragging would stay true and the next mouse move
             // would keep moving the window.
             AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler(OnDragEnd), true);
+            // A fast drag can leave the window; capturing the mouse then keeps the release seen.
+            MouseLeave += (s, e) => { if (dragging && e.LeftButton == MouseButtonState.Pressed) CaptureMouse(); };
             // Any move, including ones set in code, re-runs the snap check, so a window that ends
             // up within the threshold of an edge is pulled onto that edge.
             LocationChanged += (s, e) => ApplySnap();
@@ -139,7 +141,7 @@ namespace MoodOn.UI
             timerMenu.Items.Add(MenuItemOf("60 分钟后停止", 60));
             // 菜单打开时关掉自动收起，关闭后再按焦点判定
             timerMenu.Opened += (s, e) => menuOpen = true;
-            timerMenu.Closed += (s, e) => menuOpen = false;
+            timerMenu.Closed += (s, e) => { menuOpen = false; ScheduleHide(); };
             timerLabel.ContextMenu = timerMenu;
             // Placement is set on every click because the menu is opened by code from a left click
             // instead of by the usual right-click path.
@@ -254,6 +256,7 @@ namespace MoodOn.UI
         {
             if (!dragging) return;
             dragging = false;
+            ReleaseMouseCapture();
             ApplySnap();
         }
 
@@ -294,9 +297,10 @@ namespace MoodOn.UI
             var wa = SystemParameters.WorkArea;
             double w = ActualWidth > 10 ? ActualWidth : Width, h = ActualHeight > 10 ? ActualHeight : 430;
             var pos = System.Windows.Forms.Cursor.Position;
-            double relX = pos.X - wa.Left, relY = pos.Y - wa.Top;
             // Cursor.Position is in physical pixels while WorkArea is in device-independent units,
-            // so these ratios are exact only at 100% scaling.
+            // so the cursor is converted first.
+            var dip = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(new Point(pos.X, pos.Y));
+            double relX = dip.X - wa.Left, relY = dip.Y - wa.Top;
             double xRatio = relX / wa.Width, yRatio = relY / wa.Height;
             // The middle fifth (0.4 to 0.6) of the width is left for top or bottom docking, chosen
             // by which half of the height the cursor is in.
