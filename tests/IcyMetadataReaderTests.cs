@@ -22,25 +22,25 @@ namespace MoodOn.Tests
             {
                 try
                 {
-                using (TcpClient client = listener.AcceptTcpClient())
-                using (NetworkStream net = client.GetStream())
-                {
-                    net.ReadAtLeast(new byte[4096], 1);
-                    if (headersGate != null) headersGate.Wait();
-                    string headers = "HTTP/1.0 200 OK\r\nContent-Type: audio/mpeg\r\n" + (withMetaInt ? "icy-metaint: " + MetaInt + "\r\n" : "") + "\r\n";
-                    net.Write(Encoding.ASCII.GetBytes(headers));
-                    foreach (string title in titles)
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (NetworkStream net = client.GetStream())
                     {
+                        net.ReadAtLeast(new byte[4096], 1);
+                        if (headersGate != null) headersGate.Wait();
+                        string headers = "HTTP/1.0 200 OK\r\nContent-Type: audio/mpeg\r\n" + (withMetaInt ? "icy-metaint: " + MetaInt + "\r\n" : "") + "\r\n";
+                        net.Write(Encoding.ASCII.GetBytes(headers));
+                        foreach (string title in titles)
+                        {
+                            net.Write(new byte[MetaInt]);
+                            byte[] meta = Encoding.UTF8.GetBytes("StreamTitle='" + title + "';StreamUrl='';");
+                            int blocks = (meta.Length + 15) / 16;
+                            var block = new byte[1 + blocks * 16];
+                            block[0] = (byte)blocks;
+                            meta.CopyTo(block, 1);
+                            net.Write(block);
+                        }
                         net.Write(new byte[MetaInt]);
-                        byte[] meta = Encoding.UTF8.GetBytes("StreamTitle='" + title + "';StreamUrl='';");
-                        int blocks = (meta.Length + 15) / 16;
-                        var block = new byte[1 + blocks * 16];
-                        block[0] = (byte)blocks;
-                        meta.CopyTo(block, 1);
-                        net.Write(block);
                     }
-                    net.Write(new byte[MetaInt]);
-                }
                 }
                 catch (System.IO.IOException) { } // the reader hung up
                 listener.Stop();
