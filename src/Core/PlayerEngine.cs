@@ -397,6 +397,8 @@ namespace MoodOn.Core
             EndListen();
             StatusText = "暂时无法播放，请稍后重试";
             icy.Stop();
+            // An output that opened without audio, or an open still pending, is released too.
+            StopEverything();
             FireChanged();
         }
 
