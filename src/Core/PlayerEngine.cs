@@ -655,7 +655,7 @@ namespace MoodOn.Core
         }
 
         /// <summary>
-        /// Immediate stop without fade, for sleep end and shutdown.
+        /// Immediate stop without fade, for sleep end, give-up and shutdown.
         /// </summary>
         private void StopEverything()
         {
